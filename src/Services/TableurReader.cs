@@ -55,7 +55,7 @@ internal static class TableurReader
                 }
                 // LastCellNum is one past the last cell and is -1 for a row with no cells. The
                 // clamp gives an empty array instead of a negative size.
-                var nb = Math.Max(ligne.LastCellNum, 0);
+                var nb = Math.Max((int)ligne.LastCellNum, 0);
                 var valeurs = new string[nb];
                 for (var colonne = 0; colonne < nb; colonne++)
                     valeurs[colonne] = CelluleEnTexte(ligne.GetCell(colonne));
