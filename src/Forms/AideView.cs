@@ -20,7 +20,8 @@ internal sealed class AideView : UserControl
         Section(corps, "1. Réglages",
             "Créez d'abord l'établissement émetteur (« + Nouvel établissement ») : coordonnées, signataires, " +
             "comptable chargé du recouvrement et moyens de règlement. Le premier établissement actif devient " +
-            "celui de la session ; il figure dans l'en-tête et ses données sont figées dans chaque titre émis.");
+            "celui de la session ; il figure dans l'en-tête et ses données sont figées dans chaque titre émis. " +
+            "L'administrateur y gère aussi les comptes utilisateurs (« Utilisateurs… »).");
         Section(corps, "2. Import Op@le",
             "Choisissez les quatre fichiers exportés d'Op@le (YGTIA6, YGTID2, YELRECB, YGPIE1), au format .xlsx, " +
             ".xls ou .csv séparé par des points-virgules, puis « Lancer l'import ». L'annuaire est remplacé en une " +
