@@ -30,7 +30,7 @@ internal static class Montant
     {
         // Espaces (y compris insécables) et symbole euro retirés ; la virgule décimale
         // française devient un point, lu en culture invariante.
-        var brut = new string((texte ?? "").Where(c => !char.IsWhiteSpace(c) && c != '€' && c != '\u202F').ToArray())
+        var brut = new string((texte ?? "").Where(c => !char.IsWhiteSpace(c) && c != '€').ToArray())
             .Replace(',', '.');
         return decimal.TryParse(brut, NumberStyles.Float, CultureInfo.InvariantCulture, out var m) ? m : 0m;
     }

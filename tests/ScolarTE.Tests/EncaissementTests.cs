@@ -8,10 +8,7 @@ public class EncaissementTests
     public void Le_statut_suit_les_encaissements()
     {
         Bases.Neuves();
-        var t = new Titre { EleveNom = "DUPONT", ElevePrenom = "Léa" };
-        t.Debiteurs.Add(new TitreDebiteur { Nom = "DUPONT", Prenom = "Jean" });
-        t.Creances.Add(new TitreCreance { Objet = "Restauration scolaire", Montant = 100m });
-        var (id, _) = TitreService.Creer(t);
+        var id = Titres.Creer(0, "", 100m);
 
         EncaissementService.Ajouter(id, 40m, "Chèque", "123", "2026-12-01", "Marie Martin");
         Assert.Equal(Statut.Partiel, TitreService.Charger(id)!.Statut);
@@ -26,5 +23,15 @@ public class EncaissementTests
         var emis = TitreService.Charger(id)!;
         Assert.Equal(Statut.Emis, emis.Statut);
         Assert.Empty(emis.Encaissements);
+    }
+
+    [Fact]
+    public void Un_titre_archive_garde_son_statut()
+    {
+        Bases.Neuves();
+        var id = Titres.Creer(0, "", 100m);
+        TitreService.MettreAJourStatut(id, Statut.Archive);
+        EncaissementService.Ajouter(id, 100m, "Espèces", "", "2026-12-01", "Marie Martin");
+        Assert.Equal(Statut.Archive, TitreService.Charger(id)!.Statut);
     }
 }
