@@ -40,15 +40,15 @@ internal sealed class EncaissementForm : Form
         });
 
         // Le montant proposé est le reste dû, quand il en reste un.
-        Champ("Montant (€) *", _montant, 24, 84, 180);
+        Ui.Champ(this, "Montant (€) *", _montant, 24, 84, 180);
         _montant.Text = titre.Reste > 0 ? titre.Reste.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("fr-FR")) : "";
-        Champ("Moyen de paiement", _moyen, 220, 84, 180);
+        Ui.Champ(this, "Moyen de paiement", _moyen, 220, 84, 180);
         // Les trois moyens de règlement imprimés sur le titre.
         _moyen.Items.AddRange(new object[] { "Chèque", "Virement", "Espèces" });
         _moyen.SelectedIndex = 0;
-        Champ("Date de paiement", _date, 416, 84, 200);
+        Ui.Champ(this, "Date de paiement", _date, 416, 84, 200);
         _date.Value = DateTime.Today;
-        Champ("Référence (n° de chèque, de virement…)", _reference, 24, 140, 592);
+        Ui.Champ(this, "Référence (n° de chèque, de virement…)", _reference, 24, 140, 592);
 
         var ajouter = Ui.PrimaryButton("Enregistrer l'encaissement");
         ajouter.SetBounds(24, 200, 230, 34);
@@ -99,15 +99,6 @@ internal sealed class EncaissementForm : Form
         fermer.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
         Controls.Add(fermer);
         CancelButton = fermer;
-    }
-
-    private void Champ(string libelle, Control box, int x, int y, int largeur)
-    {
-        var l = Ui.FieldLabel(libelle);
-        l.Location = new Point(x, y);
-        Controls.Add(l);
-        box.SetBounds(x, y + 20, largeur, 26);
-        Controls.Add(box);
     }
 
     private void Ajouter()

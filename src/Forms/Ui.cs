@@ -102,6 +102,16 @@ internal static class Ui
     public static TextBox Input()
         => new() { BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 9.5f) };
 
+    /// <summary>Un libellé de champ et, 20 px plus bas, son contrôle, posés sur parent.</summary>
+    public static void Champ(Control parent, string libelle, Control box, int x, int y, int largeur)
+    {
+        Label l = FieldLabel(libelle);
+        l.Location = new Point(x, y);
+        parent.Controls.Add(l);
+        box.SetBounds(x, y + 20, largeur, 26);
+        parent.Controls.Add(box);
+    }
+
     /// <summary>
     /// A read-only grid with single full-row selection. Header visual styles are turned off,
     /// otherwise the custom header colours would not be drawn.

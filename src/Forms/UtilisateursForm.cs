@@ -49,14 +49,14 @@ internal sealed class UtilisateursForm : Form
 
         _mode.Location = new Point(24, 272);
         Controls.Add(_mode);
-        Champ("Identifiant *", _identifiant, 24, 296, 200);
-        Champ("Nom et prénom *", _nom, 236, 296, 240);
-        Champ("Rôle", _role, 488, 296, 208);
+        Ui.Champ(this, "Identifiant *", _identifiant, 24, 296, 200);
+        Ui.Champ(this, "Nom et prénom *", _nom, 236, 296, 240);
+        Ui.Champ(this, "Rôle", _role, 488, 296, 208);
         _role.Items.AddRange(new object[] { UserService.RoleUtilisateur, UserService.RoleAdmin });
         _mdp.UseSystemPasswordChar = true;
         _mdp2.UseSystemPasswordChar = true;
-        Champ("Mot de passe", _mdp, 24, 352, 200);
-        Champ("Confirmer le mot de passe", _mdp2, 236, 352, 240);
+        Ui.Champ(this, "Mot de passe", _mdp, 24, 352, 200);
+        Ui.Champ(this, "Confirmer le mot de passe", _mdp2, 236, 352, 240);
         _actif.SetBounds(488, 374, 208, 22);
         Controls.Add(_actif);
 
@@ -82,15 +82,6 @@ internal sealed class UtilisateursForm : Form
         CancelButton = fermer;
 
         Charger();
-    }
-
-    private void Champ(string libelle, Control box, int x, int y, int largeur)
-    {
-        var l = Ui.FieldLabel(libelle);
-        l.Location = new Point(x, y);
-        Controls.Add(l);
-        box.SetBounds(x, y + 20, largeur, 26);
-        Controls.Add(box);
     }
 
     private void Charger()
