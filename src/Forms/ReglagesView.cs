@@ -45,7 +45,7 @@ internal sealed class ReglagesView : UserControl
         modif.Click += (_, _) => EditerSelection();
         toolbar.Controls.Add(modif);
         var utilisateurs = Ui.SecondaryButton("Utilisateurs…");
-        utilisateurs.SetBounds(404, 8, 140, 34);
+        utilisateurs.SetBounds(404, 8, 130, 34);
         // Les comptes sont gérés par un administrateur, sur le poste rédacteur.
         utilisateurs.Enabled = AppSession.EstRedacteur && AppSession.CurrentUser?.EstAdministrateur == true;
         utilisateurs.Click += (_, _) =>
@@ -56,7 +56,7 @@ internal sealed class ReglagesView : UserControl
         toolbar.Controls.Add(utilisateurs);
         if (!AppSession.EstRedacteur)
         {
-            toolbar.Controls.Add(new Label { Text = "Lecture seule — réservé au rédacteur.", ForeColor = Ui.Ambre, AutoSize = true, Location = new Point(560, 16) });
+            toolbar.Controls.Add(new Label { Text = "Lecture seule — réservé au rédacteur.", ForeColor = Ui.Ambre, AutoSize = true, Location = new Point(546, 16) });
         }
 
         _grille.Dock = DockStyle.Fill;
