@@ -343,7 +343,7 @@ internal sealed class FicheTitreForm : Form
             }
             // UseShellExecute hands the file to the default PDF viewer. Without it, .NET 8 would
             // try to run the .pdf file as an executable.
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(cible) { UseShellExecute = true });
+            Ui.OuvrirFichier(cible);
         }
         catch (Exception ex)
         {

@@ -170,7 +170,7 @@ internal sealed class RapportsView : UserControl
             // The cursor is reset before opening the PDF. If opening the viewer fails, the catch
             // shows that failure as a generation error.
             Cursor = Cursors.Default;
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(fichier) { UseShellExecute = true });
+            Ui.OuvrirFichier(fichier);
         }
         catch (Exception ex)
         {

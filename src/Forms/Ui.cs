@@ -65,6 +65,17 @@ internal static class Ui
         }
     }
 
+    /// <summary>
+    /// Ouvre un fichier avec le lecteur par défaut. Sous Mono (6.8), l'ouverture par le shell d'un
+    /// fichier non exécutable ne passe jamais la main à xdg-open : hors Windows, il est appelé directement.
+    /// </summary>
+    public static void OuvrirFichier(string chemin)
+    {
+        System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + chemin + "\"") { UseShellExecute = false }
+            : new System.Diagnostics.ProcessStartInfo(chemin) { UseShellExecute = true });
+    }
+
     public static Button PrimaryButton(string text)
     {
         // FlatStyle.Flat is required, otherwise BackColor and FlatAppearance have no visible
