@@ -341,8 +341,8 @@ internal sealed class FicheTitreForm : Form
                 Directory.CreateDirectory(dossier);
                 TitrePdf.Generer(t, cible);
             }
-            // UseShellExecute hands the file to the default PDF viewer. Without it, .NET 8 would
-            // try to run the .pdf file as an executable.
+            // Ui.OuvrirFichier hands the file to the default PDF viewer (UseShellExecute on Windows,
+            // xdg-open elsewhere).
             Ui.OuvrirFichier(cible);
         }
         catch (Exception ex)
