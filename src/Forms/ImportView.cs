@@ -139,8 +139,13 @@ internal sealed class ImportView : UserControl
 
     private void Vider()
     {
-        // Emptying needs an explicit Yes, and every other answer leaves the data untouched. Unlike
-        // import, this path does not check write access.
+        // Emptying needs write access, as import does, then an explicit Yes; every other answer
+        // leaves the data untouched.
+        if (!AppSession.EstRedacteur)
+        {
+            MessageBox.Show("Ce poste est en lecture seule (un autre poste détient le verrou).", "ScolarTE", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
         if (MessageBox.Show("Vider entièrement l'annuaire ? Les titres exécutoires déjà émis ne sont pas affectés.", "ScolarTE", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
             return;
         ImportService.ViderImports();

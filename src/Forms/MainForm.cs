@@ -210,16 +210,19 @@ internal sealed class MainForm : Form
     /// <summary>
     /// Highlights the chosen button, then rebuilds the view for that index, so every selection
     /// creates a fresh view. Index 2 opens a modal dialog instead and leaves the previous view in
-    /// place.
+    /// place, with its highlight.
     /// </summary>
     private void SelectNav(int index)
     {
-        for (int i = 0; i < _navButtons.Count; i++)
+        for (int i = 0; index != 2 && i < _navButtons.Count; i++)
         {
             bool actif = i == index;
             _navButtons[i].BackColor = actif ? Ui.Selection : Ui.SidebarBg;
             _navButtons[i].ForeColor = actif ? Ui.Accent : Ui.Texte;
+            // Chaque bouton a sa propre police : l'ancienne est libérée une fois remplacée.
+            var ancienne = _navButtons[i].Font;
             _navButtons[i].Font = new Font("Segoe UI", 9.5F, actif ? FontStyle.Bold : FontStyle.Regular);
+            ancienne.Dispose();
         }
 
         switch (index)

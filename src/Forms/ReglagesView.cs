@@ -34,8 +34,8 @@ internal sealed class ReglagesView : UserControl
         var toolbar = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = Color.White };
         var nouveau = Ui.PrimaryButton("+  Nouvel établissement");
         nouveau.SetBounds(0, 8, 200, 34);
-        // The button is only disabled here, so the edit form itself does not check the role; a
-        // reader can still reach it only through paths this view leaves enabled.
+        // The button is only disabled here, so the edit form itself does not check the role; every
+        // path of this view to the form checks it.
         nouveau.Enabled = AppSession.EstRedacteur;
         nouveau.Click += (_, _) => Editer(null);
         toolbar.Controls.Add(nouveau);
@@ -66,9 +66,8 @@ internal sealed class ReglagesView : UserControl
         _grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "Ord", HeaderText = "Ordonnateur", FillWeight = 140 });
         _grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "Cp", HeaderText = "Comptable public", FillWeight = 140 });
         _grille.Columns.Add(new DataGridViewTextBoxColumn { Name = "Actif", HeaderText = "Actif", FillWeight = 60 });
-        // A double-click reaches the edit form even when the user is not a writer, because this
-        // handler ignores AppSession.EstRedacteur.
-        _grille.CellDoubleClick += (_, _) => EditerSelection();
+        // Comme « Modifier la sélection », le double-clic n'ouvre la fiche que sur le poste rédacteur.
+        _grille.CellDoubleClick += (_, _) => { if (AppSession.EstRedacteur) EditerSelection(); };
 
         // Docked controls are laid out in reverse order of addition, so the header is added last
         // to sit on top, then the toolbar, and the grid fills what remains.

@@ -483,8 +483,9 @@ internal sealed class TitreCreationForm : Form
         try
         {
             var (id, reference) = TitreService.Creer(titre);
-            // IdCree is set before the PDF step. If the folder, reload or PDF writing throws,
-            // IdCree stays set while the dialog remains open with a warning.
+            // IdCree is set before the PDF step. If the folder, reload or PDF writing throws, the
+            // title is already saved: the dialog closes on OK and the record opens, whose "Ouvrir le
+            // PDF" writes the missing file.
             IdCree = id;
 
             // PDF généré immédiatement
@@ -503,7 +504,11 @@ internal sealed class TitreCreationForm : Form
             DialogResult = DialogResult.OK;
             Close();
         }
-        catch (Exception ex) { Avertir("Création impossible :\n" + ex.Message); }
+        catch (Exception ex)
+        {
+            Avertir((IdCree is null ? "Création impossible :\n" : "Titre exécutoire créé, mais PDF non enregistré :\n") + ex.Message);
+            if (IdCree is not null) DialogResult = DialogResult.OK;
+        }
     }
 
     private static void Avertir(string m)

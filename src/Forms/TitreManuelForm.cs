@@ -507,8 +507,9 @@ internal sealed class TitreManuelForm : Form
 
         try
         {
-            // TitreService.Creer saves the order. If PDF generation fails after that, the catch
-            // shows an error, but IdCree is already set and the order exists.
+            // TitreService.Creer saves the order. If PDF generation fails after that, IdCree is
+            // already set and the order exists: the catch closes the dialog on OK so that it is not
+            // saved twice, and the record opens.
             var (id, num) = TitreService.Creer(t);
             IdCree = id;
             string dossierPdf = Path.Combine(AppSession.AppFolder, "PDF");
@@ -531,9 +532,10 @@ internal sealed class TitreManuelForm : Form
         }
         catch (Exception ex)
         {
-            // Only the exception message is shown, and the dialog stays open so the user can
-            // correct the entry and try again.
-            Avertir("Création impossible :\n" + ex.Message);
+            // Only the exception message is shown. Before the save, the dialog stays open so the
+            // user can correct the entry and try again.
+            Avertir((IdCree is null ? "Création impossible :\n" : "Titre exécutoire créé, mais PDF non enregistré :\n") + ex.Message);
+            if (IdCree is not null) DialogResult = DialogResult.OK;
         }
     }
 

@@ -193,8 +193,8 @@ internal static class RapportPdf
         int taux = emis > 0 ? (int)Math.Round(paye * 100m / emis) : 0;
 
         using var doc = NouveauDoc("Synthèse du recouvrement — ScolarTE");
-        // Single page; the summary tables have no page break.
-        using var g = NouvellePage(doc);
+        // The summary tables break onto further pages like the list reports.
+        var g = NouvellePage(doc);
         double y = DessinerEnTete(g, "Synthèse du recouvrement",
             "Filtres : " + LibelleFiltres(f));
 
@@ -216,9 +216,15 @@ internal static class RapportPdf
         Texte(g, X0, y, "Détail par établissement", F(11, true));
         y += 22;
         var we = new[] { 36d, 10, 16, 14, 14, 10 };
-        y = LigneEntete(g, y, new[] { "Établissement", "TE émis", "Montant total", "Recouvré", "Reste", "Taux" }, we);
+        string[] entetes = { "Établissement", "TE émis", "Montant total", "Recouvré", "Reste", "Taux" };
+        y = LigneEntete(g, y, entetes, we);
+        int page = 1;
         foreach (var x in parEtab)
         {
+            if (y > PageH - Marge - 36)
+            { PiedDePage(g, page++); g.Dispose(); g = NouvellePage(doc);
+              y = DessinerEnTete(g, "Synthèse du recouvrement (suite)", "");
+              y = LigneEntete(g, y, entetes, we); }
             int t = x.Tot > 0 ? (int)Math.Round(x.Enc * 100m / x.Tot) : 0;
             y = LigneTexte(g, y, new[] { Tronquer(x.Etab, 60), x.Nb.ToString(), Montant.Formater(x.Tot),
                 Montant.Formater(x.Enc), Montant.Formater(x.Tot - x.Enc), t + " %" }, we,
@@ -229,6 +235,11 @@ internal static class RapportPdf
         var parStatut = tous.GroupBy(l => l.Statut)
             .Select(gr => new { Statut = gr.Key, Nb = gr.Count(), Tot = gr.Sum(l => l.Total) })
             .OrderByDescending(x => x.Nb).ToList();
+        // The status table (56 points of titles, then 16 a row) goes whole to a new page when its
+        // last row would start below the break line of the lists.
+        if (y + 56 + 16 * (parStatut.Count - 1) > PageH - Marge - 36)
+        { PiedDePage(g, page++); g.Dispose(); g = NouvellePage(doc);
+          y = DessinerEnTete(g, "Synthèse du recouvrement (suite)", ""); }
         y += 12;
         Texte(g, X0, y, "Répartition par statut", F(11, true));
         y += 22;
@@ -238,7 +249,8 @@ internal static class RapportPdf
             y = LigneTexte(g, y, new[] { x.Statut, x.Nb.ToString(), Montant.Formater(x.Tot) }, ws,
                 new[] { false, true, true });
 
-        PiedDePage(g, 1);
+        PiedDePage(g, page);
+        g.Dispose();
         doc.Save(chemin);
     }
 

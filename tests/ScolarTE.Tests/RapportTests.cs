@@ -50,6 +50,21 @@ public class RapportTests
     }
 
     [Fact]
+    public void Une_synthese_de_vingt_etablissements_passe_sur_une_seconde_page()
+    {
+        Bases.Neuves();
+        // Les formulaires figent l'intitulé de l'établissement dans le titre ; la synthèse groupe sur lui.
+        for (var i = 0; i < 20; i++)
+        {
+            var t = new Titre { EtabIntitule = $"Collège n° {i}", DateCreation = Aujourdhui, EleveNom = "DUPONT" };
+            t.Creances.Add(new TitreCreance { Objet = "Restauration scolaire", Montant = 10m });
+            TitreService.Creer(t);
+        }
+        RapportPdf.SyntheseRecouvrement(Chemin("synthese-longue"), new RapportPdf.Filtres());
+        Assert.Equal(2, Pages(Chemin("synthese-longue")));
+    }
+
+    [Fact]
     public void Le_journal_ne_garde_que_les_encaissements_de_la_periode()
     {
         Bases.Neuves();
