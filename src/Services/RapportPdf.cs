@@ -295,7 +295,7 @@ internal static class RapportPdf
     private static List<EncaissementLigne> LireEncaissementsPeriode(Filtres f)
     {
         var res = new List<EncaissementLigne>();
-        using var cx = Db.OpenTe(); using var cmd = cx.CreateCommand();
+        using var cn = Db.OpenTe(); using var cmd = cn.CreateCommand();
         // The dates are bound as yyyy-MM-dd text, so BETWEEN compares strings and depends on the
         // stored dates sorting the same way.
         string sql = @"
@@ -336,8 +336,8 @@ internal static class RapportPdf
 
     private static double DessinerEnTete(XGraphics g, string titre, string filtres)
     {
-        g.DrawRectangle(AccentBleu, X0, 36, 4, 26);
-        Texte(g, 48, 36, titre, F(15, true));
+        g.DrawRectangle(AccentBleu, X0, Marge, 4, 26);
+        Texte(g, 48, Marge, titre, F(15, true));
         if (filtres.Length > 0) Texte(g, 48, 54, filtres, F(8.5));
         Droite(g, X1, 42, "Édité le " + DateTime.Now.ToString("dd/MM/yyyy à HH:mm"), F(8.5));
         // Every page, including continuation pages, starts its table at y = 76, below the title

@@ -59,7 +59,7 @@ internal static class TitrePdf
     /// <summary>
     /// Usable width is 595.28 - 42 - 42 = 511.28 pt.
     /// </summary>
-    private const double X0 = Marge, X1 = PageL - 42;
+    private const double X0 = Marge, X1 = PageL - Marge;
     private const double Largeur = X1 - X0;     // 511,28
 
     private static readonly XPen TraitNoir = new(XColors.Black, 0.8);
@@ -101,13 +101,13 @@ internal static class TitrePdf
         var y = Marge;
 
         // 1) deux cadres d'identification côte à côte : établissement / débiteur
-        const double hEtab = 240;
+        const double wEtab = 240;
         // The left box is 240 pt wide and the gap is 12 pt, so the debtor box gets 511.28 - 240 -
         // 12 = 259.28 pt.
-        const double hDeb = 12;
-        const double wDeb = Largeur - hEtab - hDeb;
-        var yGauche = BoiteAvecTitre(g, X0, y, hEtab, "ÉTABLISSEMENT PUBLIC", LignesEtab(t));
-        var yDroite = BoiteAvecTitre(g, X0 + hEtab + hDeb, y, wDeb, "NOM ET ADRESSE DU DÉBITEUR",
+        const double ecartDeb = 12;
+        const double wDeb = Largeur - wEtab - ecartDeb;
+        var yGauche = BoiteAvecTitre(g, X0, y, wEtab, "ÉTABLISSEMENT PUBLIC", LignesEtab(t));
+        var yDroite = BoiteAvecTitre(g, X0 + wEtab + ecartDeb, y, wDeb, "NOM ET ADRESSE DU DÉBITEUR",
                                      LignesDebiteurs(t));
         // The next block starts 18 pt below whichever identification box is taller.
         y = Math.Max(yGauche, yDroite) + 18;
@@ -120,15 +120,15 @@ internal static class TitrePdf
         y += 22;
 
         // 3) références légales
-        var police8 = F(9);
+        var police9 = F(9);
         // Each line is centred on its own and not wrapped, so a text wider than 511.28 pt would
         // run past the margins.
         y = CentreSimple(g, X0, Largeur, y,
-                         "Le présent titre est exécutoire en application de l'article L252A du livre des procédures fiscales,", police8) + 1;
+                         "Le présent titre est exécutoire en application de l'article L252A du livre des procédures fiscales,", police9) + 1;
         y = CentreSimple(g, X0, Largeur, y,
-                         "pris, émis et rendu exécutoire conformément aux dispositions de l'article R421-68 du code de l'éducation", police8) + 1;
+                         "pris, émis et rendu exécutoire conformément aux dispositions de l'article R421-68 du code de l'éducation", police9) + 1;
         y = CentreSimple(g, X0, Largeur, y,
-                         "et des articles R2342-4 et D3342-11 du code général des collectivités territoriales.", police8);
+                         "et des articles R2342-4 et D3342-11 du code général des collectivités territoriales.", police9);
         y += 12;
 
         // 4) tableau de référence (22 pt + 20 pt)
@@ -157,10 +157,10 @@ internal static class TitrePdf
 
         // 8) recouvrement + moyens de règlement
         const double yZone = 600;
-        const double hR = 240, hReg = 12;
-        var wReg = Largeur - hR - hReg;
-        BoiteAvecTitre(g, X0, yZone, hR, "COMPTABLE EN CHARGE DU RECOUVREMENT", LignesRecouvrement(t));
-        BoiteReglement(g, X0 + hR + hReg, yZone, wReg, t);
+        const double wRec = 240, ecartReg = 12;
+        var wReg = Largeur - wRec - ecartReg;
+        BoiteAvecTitre(g, X0, yZone, wRec, "COMPTABLE EN CHARGE DU RECOUVREMENT", LignesRecouvrement(t));
+        BoiteReglement(g, X0 + wRec + ecartReg, yZone, wReg, t);
 
         // 9) bas de page : filet + voies et délais de recours
         const double yBas = 760;
@@ -335,7 +335,7 @@ internal static class TitrePdf
     private static double BoiteAvecTitre(XGraphics g, double x, double y, double w,
                                          string titre, IReadOnlyList<string> lignes)
     {
-        var police10 = F(9.5);
+        var police95 = F(9.5);
         Centre(g, x, w, y + 6, titre, F(8.5, gras: true));
         // The first line starts 20 pt below the top of the box: 6 pt before the title plus 14 pt
         // for the title.
@@ -343,7 +343,7 @@ internal static class TitrePdf
         foreach (var l in lignes)
         {
             if (l.Length == 0) { yy += 6; continue; }
-            yy = Texte(g, x + 8, yy, l, police10);
+            yy = Texte(g, x + 8, yy, l, police95);
         }
         yy += 4;
         // The box height follows its content, so two boxes side by side can differ in height.
@@ -494,15 +494,15 @@ internal static class TitrePdf
         double total = mots.Sum(m => g.MeasureString(m, f).Width);
         // The free space is spread over the gaps. For example, 300 pt width, 240 pt of words and 4
         // words give 20 pt per gap.
-        var @delta = (largeur - total) / (mots.Length - 1);
+        var delta = (largeur - total) / (mots.Length - 1);
         // If the words do not fit, a normal space is used instead of a negative gap, and the line
         // overflows to the right.
-        if (@delta < 0) @delta = g.MeasureString(" ", f).Width;
+        if (delta < 0) delta = g.MeasureString(" ", f).Width;
         double xx = x;
         foreach (var m in mots)
         {
             g.DrawString(m, f, XBrushes.Black, new XPoint(xx, y), XStringFormats.TopLeft);
-            xx += g.MeasureString(m, f).Width + @delta;
+            xx += g.MeasureString(m, f).Width + delta;
         }
     }
 
