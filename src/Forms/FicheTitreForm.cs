@@ -87,7 +87,7 @@ internal sealed class FicheTitreForm : Form
         var lblStatut = new Label
         {
             Text = "●  " + t.Statut,
-            ForeColor = t.Statut switch { "Émis" => Ui.Accent, "Partiel" => Ui.Ambre, "Soldé" => Ui.Vert, _ => Ui.Muted },
+            ForeColor = t.Statut switch { Statut.Emis => Ui.Accent, Statut.Partiel => Ui.Ambre, Statut.Solde => Ui.Vert, _ => Ui.Muted },
             Font = new Font("Segoe UI", 10f, FontStyle.Bold),
             AutoSize = true,
             Anchor = AnchorStyles.Top | AnchorStyles.Right
@@ -107,7 +107,7 @@ internal sealed class FicheTitreForm : Form
         btnEnc.Size = new Size(150, 32);
         // A payment can be entered only on a station with write access and on a non-archived
         // order. SaisirEncaissement checks write access again when it is called.
-        btnEnc.Enabled = AppSession.EstRedacteur && t.Statut != "Archivé";
+        btnEnc.Enabled = AppSession.EstRedacteur && t.Statut != Statut.Archive;
         btnEnc.Click += (_, _) => SaisirEncaissement(t);
 
         p.Controls.Add(btnPdf);

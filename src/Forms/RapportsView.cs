@@ -75,7 +75,7 @@ internal sealed class RapportsView : UserControl
         AjouterChamp(col, "Statut (laisser \"Tous\" pour inclure tout)", _statut, 180);
         // Index 0 ("Tous") is turned into a null Statut in Generer. The other labels are passed
         // through as raw strings.
-        _statut.Items.AddRange(new object[] { "Tous", "Émis", "Partiel", "Soldé", "Archivé" });
+        _statut.Items.AddRange(new object[] { "Tous", Statut.Emis, Statut.Partiel, Statut.Solde, Statut.Archive });
         _statut.SelectedIndex = 0;
 
         var labelDates = Ui.FieldLabel("Période");

@@ -95,9 +95,9 @@ internal sealed class SetupForm : Form
         }
         try
         {
-            // The first account is always created with the "Administrateur" role; a failure such
+            // The first account is always created with the administrator role; a failure such
             // as a duplicate login is shown to the user and the dialog stays open.
-            UserService.CreerUtilisateur(identifiant, nom, _mdp.Text, "Administrateur");
+            UserService.CreerUtilisateur(identifiant, nom, _mdp.Text, UserService.RoleAdmin);
         }
         catch (Exception ex)
         {

@@ -48,7 +48,7 @@ namespace ScolarTE.Forms
             var lblS = Ui.FieldLabel("Statut"); lblS.Location = new Point(258, 8); filtres.Controls.Add(lblS);
             _filtreStatut.Location = new Point(258, 28); _filtreStatut.Size = new Size(140, 26);
             _filtreStatut.Font = new Font("Segoe UI", 9.5f);
-            _filtreStatut.Items.AddRange(new object[] { "Tous", "Émis", "Partiel", "Soldé", "Archivé" });
+            _filtreStatut.Items.AddRange(new object[] { "Tous", Statut.Emis, Statut.Partiel, Statut.Solde, Statut.Archive });
             _filtreStatut.SelectedIndex = 0;
             filtres.Controls.Add(_filtreStatut);
             var lblR = Ui.FieldLabel("Recherche (N° TE, élève, débiteur)"); lblR.Location = new Point(416, 8); filtres.Controls.Add(lblR);

@@ -148,7 +148,7 @@ internal static class RapportPdf
         // This report ignores the status filter and the period. It keeps every non-archived title
         // with a positive balance, oldest first.
         var lignes = TitreService.ListerLignes(f.EtablissementId, null)
-            .Where(l => l.Reste > 0 && l.Statut != "Archivé")
+            .Where(l => l.Reste > 0 && l.Statut != Statut.Archive)
             .OrderBy(l => l.DateCreation).ToList();
 
         using var doc = NouveauDoc("État des restes à recouvrer — ScolarTE");

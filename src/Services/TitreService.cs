@@ -83,7 +83,7 @@ internal static class TitreService
         // comparing correctly as text.
         if (string.IsNullOrEmpty(t.DateCreation))
             t.DateCreation = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-        if (string.IsNullOrEmpty(t.Statut)) t.Statut = "Émis";
+        if (string.IsNullOrEmpty(t.Statut)) t.Statut = Statut.Emis;
 
         using (var cmd = cn.CreateCommand())
         {
@@ -338,10 +338,10 @@ INSERT INTO titres (
     {
         var t = Charger(idTitre); if (t == null) return;
         // An archived title keeps its status whatever is paid afterwards.
-        if (t.Statut == "Archivé") return;
+        if (t.Statut == Statut.Archive) return;
         // Worked example: 100.00 due and 40.00 paid gives "Partiel"; 100.00 or more paid gives
         // "Soldé", since overpayment also counts as settled; nothing paid gives "Émis".
-        string s = t.Encaisse <= 0 ? "Émis" : t.Reste <= 0 ? "Soldé" : "Partiel";
+        string s = t.Encaisse <= 0 ? Statut.Emis : t.Reste <= 0 ? Statut.Solde : Statut.Partiel;
         // The status is written only when it changes, which saves an extra connection and UPDATE.
         if (s != t.Statut) MettreAJourStatut(idTitre, s);
     }
