@@ -129,11 +129,11 @@ internal static class ImportService
 
         using var insert = cn.CreateCommand();
         insert.Transaction = tx;
-        string colsLien = string.Join(", ", colonnes);
-        string params2 = string.Join(", ", Enumerable.Range(0, colonnes.Length).Select(k => "$p" + k));
+        string listeColonnes = string.Join(", ", colonnes);
+        string listeParametres = string.Join(", ", Enumerable.Range(0, colonnes.Length).Select(k => "$p" + k));
         // OR IGNORE silently drops rows that break a unique key, so the first occurrence wins and
         // the count covers inserted rows only.
-        insert.CommandText = $"INSERT OR IGNORE INTO {table} ({colsLien}) VALUES ({params2});";
+        insert.CommandText = $"INSERT OR IGNORE INTO {table} ({listeColonnes}) VALUES ({listeParametres});";
         // The parameters are created once and their values are rewritten for each row to reuse the
         // prepared statement.
         for (int k = 0; k < colonnes.Length; k++)
@@ -161,7 +161,7 @@ internal static class ImportService
                 // Colonnes montant → centimes.
                 insert.Parameters[k].Value =
                     colonnesMontant != null && colonnesMontant.Contains(colonnes[k])
-                        ? (object)Montant.EnCentimes(Montant.DepuisTexte(val))
+                        ? Montant.EnCentimes(Montant.DepuisTexte(val))
                         : val;
             }
             crees += insert.ExecuteNonQuery();

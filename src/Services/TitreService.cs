@@ -113,7 +113,7 @@ INSERT INTO titres (
             Bind("st", t.Statut);
             // This uses DBNull explicitly because Bind turns null into an empty string, and the
             // creator column must stay NULL when no creator is set.
-            Bind("cr", t.IdCreateur == null ? DBNull.Value : (object)t.IdCreateur);
+            Bind("cr", t.IdCreateur == null ? DBNull.Value : t.IdCreateur);
             Bind("ex", t.ExerciceOrigine);
             Bind("imp", t.Imputation);
             Bind("eid", t.EtabId);
@@ -220,8 +220,8 @@ INSERT INTO titres (
             using var r = cmd.ExecuteReader();
             while (r.Read())
             {
-                var reff = r.GetString(0);
-                var suffixe = reff.Substring(prefixe.Length);
+                var reference = r.GetString(0);
+                var suffixe = reference.Substring(prefixe.Length);
                 // A suffix that does not parse as a number is ignored. The next number is the
                 // highest numeric suffix plus one, not the row count, so gaps are never refilled.
                 if (int.TryParse(suffixe, out int n) && n > max) max = n;
