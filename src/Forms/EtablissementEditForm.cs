@@ -69,7 +69,7 @@ namespace ScolarTE.Forms
             var ok = Ui.PrimaryButton("Enregistrer");
             ok.SetBounds(484, 540, 110, 32);
             ok.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            ok.Click += (s, k) => Valider();
+            ok.Click += (_, _) => Valider();
             Controls.Add(ok);
 
             var cancel = Ui.SecondaryButton("Annuler");
@@ -77,7 +77,7 @@ namespace ScolarTE.Forms
             cancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             // Cancel closes without touching the record, because values are only copied in
             // Valider.
-            cancel.Click += (s, k) => { DialogResult = DialogResult.Cancel; Close(); };
+            cancel.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
             Controls.Add(cancel);
             // Pressing Enter in any field triggers Valider, with the same title check as the
             // button.

@@ -114,15 +114,15 @@ internal sealed class FicheTitreForm : Form
         p.Controls.Add(btnEnc);
         // Lays the two buttons out right to left with 8 px gaps, on the same row at y = 38. For a
         // 900 px panel, "+ Encaissement" starts at 742 and "Ouvrir le PDF" at 594.
-        void Disposer()
+        void PlacerBoutons()
         {
             int x = p.Width - btnEnc.Width - 8;
             btnEnc.Location = new Point(x, 38);
             x -= btnPdf.Width + 8;
             btnPdf.Location = new Point(x, 38);
         }
-        Disposer();
-        p.Resize += (_, _) => Disposer();
+        PlacerBoutons();
+        p.Resize += (_, _) => PlacerBoutons();
 
         return p;
     }

@@ -49,9 +49,7 @@ internal sealed class RapportsView : UserControl
         // Fields use fixed y positions down to 312+36. Scrolling keeps the button reachable in a
         // short window.
         panel.AutoScroll = true;
-        var col = panel; // le panel est déjà le conteneur des champs
-
-        AjouterChamp(col, "Type de rapport", _rapport, 0);
+        AjouterChamp(panel, "Type de rapport", _rapport, 0);
         _rapport.Items.AddRange(new object[]
         {
             new RapportItem("Liste des TE émis", TypeRapport.Liste),
@@ -63,16 +61,16 @@ internal sealed class RapportsView : UserControl
         _description.SetBounds(0, 64, 720, 36);
         _description.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
         _description.Font = new Font("Segoe UI", 9F, FontStyle.Italic);
-        col.Controls.Add(_description);
+        panel.Controls.Add(_description);
 
-        AjouterChamp(col, "Établissement", _etab, 116);
+        AjouterChamp(panel, "Établissement", _etab, 116);
         // The first entry has a null Id, which means no establishment filter.
         _etab.Items.Add(new EtabItem(null, "Tous les établissements"));
         foreach (var e in EtablissementService.Lister(false))
             _etab.Items.Add(new EtabItem(e.Id, e.Intitule));
         _etab.SelectedIndex = 0;
 
-        AjouterChamp(col, "Statut (laisser \"Tous\" pour inclure tout)", _statut, 180);
+        AjouterChamp(panel, "Statut (laisser \"Tous\" pour inclure tout)", _statut, 180);
         // Index 0 ("Tous") is turned into a null Statut in Generer. The other labels are passed
         // through as raw strings.
         _statut.Items.AddRange(new object[] { "Tous", Statut.Emis, Statut.Partiel, Statut.Solde, Statut.Archive });
@@ -80,25 +78,25 @@ internal sealed class RapportsView : UserControl
 
         var labelDates = Ui.FieldLabel("Période");
         labelDates.Location = new Point(0, 244);
-        col.Controls.Add(labelDates);
+        panel.Controls.Add(labelDates);
 
         _dateDebut.SetBounds(0, 264, 160, 26);
         _dateDebut.Font = new Font("Segoe UI", 9.5F);
         // The default period runs from 1 January of the current year to today. Both dates are sent
         // as date only, with no time part.
         _dateDebut.Value = new DateTime(DateTime.Today.Year, 1, 1);
-        col.Controls.Add(_dateDebut);
+        panel.Controls.Add(_dateDebut);
         var lbl = new Label { Text = "→", Location = new Point(168, 268), AutoSize = true, ForeColor = Ui.Muted };
-        col.Controls.Add(lbl);
+        panel.Controls.Add(lbl);
         _dateFin.SetBounds(196, 264, 160, 26);
         _dateFin.Font = new Font("Segoe UI", 9.5F);
         _dateFin.Value = DateTime.Today;
-        col.Controls.Add(_dateFin);
+        panel.Controls.Add(_dateFin);
 
         var btn = Ui.SuccessButton("Générer le PDF");
         btn.SetBounds(0, 312, 200, 36);
         btn.Click += (_, _) => Generer();
-        col.Controls.Add(btn);
+        panel.Controls.Add(btn);
 
         return panel;
     }
@@ -150,11 +148,11 @@ internal sealed class RapportsView : UserControl
             TypeRapport.ParAnnee => "te-par-annee",
             _ => "rapport"
         };
-        string fichier = System.IO.Path.Combine(AppSession.AppFolder, "Rapports");
-        System.IO.Directory.CreateDirectory(fichier);
+        string dossier = System.IO.Path.Combine(AppSession.AppFolder, "Rapports");
+        System.IO.Directory.CreateDirectory(dossier);
         // The second-level timestamp makes each generation produce a new file. Two runs within the
         // same second would reuse the same path.
-        fichier = System.IO.Path.Combine(fichier, $"{nomFic}-{DateTime.Now:yyyyMMdd-HHmmss}.pdf");
+        string fichier = System.IO.Path.Combine(dossier, $"{nomFic}-{DateTime.Now:yyyyMMdd-HHmmss}.pdf");
 
         try
         {

@@ -46,7 +46,7 @@ internal sealed class TitreManuelForm : Form
         if (Ui.AppIcon is not null) Icon = Ui.AppIcon;
         StartPosition = FormStartPosition.CenterParent;
         ClientSize = new Size(1080, 800);
-        this.MinimumSize = new Size(1000, 700);
+        MinimumSize = new Size(1000, 700);
         BackColor = Color.FromArgb(251, 251, 252);
         Font = new Font("Segoe UI", 9);
         Padding = new Padding(20, 16, 20, 16);
@@ -629,8 +629,8 @@ internal sealed class TitreManuelForm : Form
         var t = DateTime.Today;
         // The school year starts in September. In March 2025 this gives 2024, so "2024-2025"; in
         // September 2025 it gives "2025-2026".
-        int asm = t.Month >= 9 ? t.Year : t.Year - 1;
-        return $"{asm}-{asm + 1}";
+        int anneeDebut = t.Month >= 9 ? t.Year : t.Year - 1;
+        return $"{anneeDebut}-{anneeDebut + 1}";
     }
 
     private static void Avertir(string m) =>
