@@ -106,7 +106,7 @@ internal sealed class FicheTitreForm : Form
         var btnEnc = Ui.PrimaryButton("+ Encaissement");
         btnEnc.Size = new Size(150, 32);
         // A payment can be entered only on a station with write access and on a non-archived
-        // order. SaisirEncaissement checks write access again when it is called.
+        // title. SaisirEncaissement checks write access again when it is called.
         btnEnc.Enabled = AppSession.EstRedacteur && t.Statut != Statut.Archive;
         btnEnc.Click += (_, _) => SaisirEncaissement(t);
 
@@ -331,7 +331,7 @@ internal sealed class FicheTitreForm : Form
     private void OuvrirPdf(Titre t)
     {
         // The PDF is generated only when no file named after the reference exists yet. An existing
-        // file is reopened as it is, even if the order has changed since.
+        // file is reopened as it is, even if the title has changed since.
         var dossier = Path.Combine(AppSession.AppFolder, "PDF");
         var cible = Path.Combine(dossier, t.Reference + ".pdf");
         try

@@ -239,7 +239,7 @@ internal sealed class MainForm : Form
 
     /// <summary>
     /// Opens creation only when an establishment is active. If the dialog returns OK with a created
-    /// id, the new order's detail form is opened.
+    /// id, the new title's record is opened.
     /// </summary>
     public void NouveauTE()
     {

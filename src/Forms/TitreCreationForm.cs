@@ -494,7 +494,7 @@ internal sealed class TitreCreationForm : Form
             // The file is named after the reference returned by the service, inside a "PDF" folder
             // under AppFolder. The folder is created if it is missing.
             string fichier = System.IO.Path.Combine(dossier, reference + ".pdf");
-            // The order is reloaded by id, so the PDF is built from what the service returns
+            // The title is reloaded by id, so the PDF is built from what the service returns
             // rather than from the in-memory object.
             var chargé = TitreService.Charger(id)!;
             TitrePdf.Generer(chargé, fichier);

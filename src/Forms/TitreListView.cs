@@ -137,7 +137,7 @@ namespace ScolarTE.Forms
                     Montant.Formater(l.Encaisse),
                     Montant.Formater(l.Reste),
                     l.Statut);
-                // The order Id is stored on the row so that opening a record does not depend on
+                // The title's Id is stored on the row so that opening a record does not depend on
                 // the displayed text.
                 _grille.Rows[i].Tag = l.Id;
             }

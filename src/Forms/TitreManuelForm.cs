@@ -10,7 +10,7 @@ using ScolarTE.Services;
 namespace ScolarTE.Forms;
 
 /// <summary>
-/// Saisie manuelle d'un titre exécutoire avec 0, 1 ou 2 débiteurs solidaires.
+/// Saisie manuelle d'un titre exécutoire avec 1 ou 2 débiteurs solidaires.
 /// </summary>
 internal sealed class TitreManuelForm : Form
 {
@@ -442,8 +442,8 @@ internal sealed class TitreManuelForm : Form
             return;
         }
 
-        // Establishment details are copied into the order at this point, so later changes to the
-        // establishment do not change this order.
+        // Establishment details are copied into the title at this point, so later changes to the
+        // establishment do not change this title.
         var etab = EtablissementService.Charger(etabId);
         if (etab is null)
         {
@@ -507,18 +507,18 @@ internal sealed class TitreManuelForm : Form
 
         try
         {
-            // TitreService.Creer saves the order. If PDF generation fails after that, IdCree is
-            // already set and the order exists: the catch closes the dialog on OK so that it is not
+            // TitreService.Creer saves the title. If PDF generation fails after that, IdCree is
+            // already set and the title exists: the catch closes the dialog on OK so that it is not
             // saved twice, and the record opens.
             var (id, num) = TitreService.Creer(t);
             IdCree = id;
             string dossierPdf = Path.Combine(AppSession.AppFolder, "PDF");
             Directory.CreateDirectory(dossierPdf);
-            // The PDF file is named after the order number, so a file with the same number in this
-            // folder would be replaced.
+            // The PDF file is named after the title's reference, so a file with the same reference
+            // in this folder would be replaced.
             string cheminPdf = Path.Combine(dossierPdf, num + ".pdf");
-            // The order is reloaded from storage so the PDF uses the saved record, including the
-            // number the service assigned, not the object built in this form.
+            // The title is reloaded from storage so the PDF uses the saved record, including the
+            // reference the service assigned, not the object built in this form.
             var complete = TitreService.Charger(id)!;
             TitrePdf.Generer(complete, cheminPdf);
 
