@@ -295,10 +295,9 @@ internal sealed class FicheTitreForm : Form
         void Replacer()
         {
             const int gap = 12;
-            int parentW = parent.Width;
             // Four cards with three 12 px gaps share the parent's width. For a 932 px panel, w =
             // (932 − 36) / 4 = 224, and the cards start at x = 0, 236, 472 and 708.
-            int w = (parentW - 3 * gap) / 4;
+            int w = (parent.Width - 3 * gap) / 4;
             c.SetBounds(index * (w + gap), 12, w, 78);
         }
 
